@@ -294,16 +294,15 @@ namespace AuthServer.Proxy
         /// </summary>
         public async Task<LoginStatus> doLoginRetry(string sUserID, string sPassword, string sDomainLDAP) 
         {
-            // Loops forever with a 2 second pause until a login succeeds; sDomainLDAP is ignored
-            // and null is always passed.
-            LoginStatus loginStatus = await Instance.doLogin(sUserID, sPassword, null);
+            // Loops forever with a 2 second pause until a login succeeds.
+            LoginStatus loginStatus = await doLogin(sUserID, sPassword, sDomainLDAP);
             while (!loginStatus.LoginSuccessful)
             {
                 LogManager.GetCachedLogger("Authentication").Error(
                     "Failed to Authenticate (to get token): " +
                     "ErrorCode: " + loginStatus.ErrorCode + ", ErrorDescription: " + loginStatus.ErrorDescription);
                 await Task.Delay(2000);
-                loginStatus = await Instance.doLogin(sUserID, sPassword, null);
+                loginStatus = await doLogin(sUserID, sPassword, sDomainLDAP);
             }
             LogManager.GetCachedLogger("Authentication").Error("Logged in successfully.");
             return loginStatus;
