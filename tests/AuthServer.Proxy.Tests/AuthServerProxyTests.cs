@@ -121,7 +121,7 @@ namespace AuthServer.Proxy.Tests
 
             StartServer();
             Assert.Same(login, await Task.WhenAny(login, Task.Delay(10000)));
-            Assert.True(login.Result.LoginSuccessful);
+            Assert.True((await login).LoginSuccessful);
             Assert.Equal(@"CORP\bob", await GetMe());
         }
 
