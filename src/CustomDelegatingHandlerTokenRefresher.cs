@@ -16,6 +16,8 @@ namespace AuthServer.Proxy
     /// </summary>
     public class CustomDelegatingHandlerTokenRefresher : DelegatingHandler
     {
+        private const string RESENT = "AuthServer.Proxy.Resent";
+
         public CustomDelegatingHandlerTokenRefresher(HttpMessageHandler handler)
         {
             InnerHandler = handler;
@@ -33,10 +35,10 @@ namespace AuthServer.Proxy
                         LogManager.GetCachedLogger(LogCategoriesEnum.Authentication.DisplayName())
                             .Debug("refreshing the access token");
 
-                        // Runs on the thread pool and waits synchronously so the refresh cannot
-                        // deadlock on a captured context.
+                        // Runs on the thread pool and is awaited so the refresh cannot deadlock on a
+                        // captured context.
                         var task = Task.Run(async () => await AuthServerProxy.Instance.RefreshAccessToken());
-                        task.Wait();
+                        await task;
                     }
                     // The token is re-read after refreshing so the new value is used.
                     request.Headers.Authorization = new AuthenticationHeaderValue(AuthServerProxy.Instance.Token.TokenType, AuthServerProxy.Instance.Token._AccessToken);
@@ -47,23 +49,25 @@ namespace AuthServer.Proxy
                 if (!response.IsSuccessStatusCode)
                 {
                     string responseBody = response.Content.ReadAsStringAsync().Result;
+                    response.Dispose();
                     LogManager.GetCachedLogger(LogCategoriesEnum.Communication.DisplayName())
                         .Error("SendAsync failed: . StatusCode: " + response.StatusCode + ", responseBody: " + responseBody);
                     // 401 Unauthorized.  Commonly ExpireTime was not current at the time of the call to SendAsync (i.e. a race condition).
                     // Wait for login to happen and then retry the call.
-                    if (response.StatusCode == HttpStatusCode.Unauthorized && AuthServerProxy.Instance.Token != null)
+                    if (response.StatusCode == HttpStatusCode.Unauthorized && AuthServerProxy.Instance.Token != null && !request.Properties.ContainsKey(RESENT))
                     {
                         var isTokenRefreshed = false;
-                        // Retries every 2 seconds with no limit until RefreshAccessToken reports
-                        // success.
+                        // Retries every 2 seconds until RefreshAccessToken reports success or the
+                        // caller cancels.
                         while (!isTokenRefreshed)
                         {
-                            await Task.Delay(2000);
+                            await Task.Delay(2000, cancellationToken);
                             isTokenRefreshed = await AuthServerProxy.Instance.RefreshAccessToken(); // Reset our token from the latest user login.
                         }
 
-                        // Resend the request since the login resulted in a new token.
-                        response = await SendAsync(request, new CancellationTokenSource().Token);
+                        // Resend the request once since the login resulted in a new token; a second 401 is thrown.
+                        request.Properties[RESENT] = true;
+                        response = await SendAsync(request, cancellationToken);
                         return response;
                     }
                     throw new HttpException((int)response.StatusCode, responseBody);

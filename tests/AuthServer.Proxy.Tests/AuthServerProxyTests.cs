@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Velneto.RISr2.Lib.util;
@@ -193,6 +194,39 @@ namespace AuthServer.Proxy.Tests
 
             Assert.Equal("alice", await GetMe());
             Assert.NotEqual(unknown, AuthServerProxy.Instance.Token._AccessToken);
+        }
+
+        /// <summary>
+        /// The API as it answers a user who lacks the rights: 401 to every request.
+        /// </summary>
+        private class Always401 : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized) { Content = new StringContent("") });
+            }
+        }
+
+        [Fact]
+        public async Task Handler_after_401_throws_when_the_new_token_is_refused_too_and_stops_when_the_caller_cancels()
+        {
+            StartServer();
+            await AuthServerProxy.Instance.doLogin("alice", "secret", null);
+            AccessToken old = AuthServerProxy.Instance.Token;
+
+            using (var client = new HttpClient(new CustomDelegatingHandlerTokenRefresher(new Always401())) { Timeout = TimeSpan.FromSeconds(6) })
+            {
+                Task<string> refused = client.GetStringAsync(_url + "api/me");
+                Assert.Same(refused, await Task.WhenAny(refused, Task.Delay(10000)));
+                Assert.Equal(401, (await Assert.ThrowsAsync<HttpException>(() => refused)).GetHttpCode());
+                Assert.NotEqual(old._AccessToken, AuthServerProxy.Instance.Token._AccessToken);
+
+                // Every renewal now fails, so only the caller's timeout ends the request.
+                _server.Close();
+                Task<string> cancelled = client.GetStringAsync(_url + "api/me");
+                Assert.Same(cancelled, await Task.WhenAny(cancelled, Task.Delay(10000)));
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+            }
         }
 
         [Fact]
