@@ -14,10 +14,10 @@ namespace AuthServer.Proxy
     public class AuthServerProxy
     {
         /// <summary>
-        /// Lazily created on first use of Instance with no lock, so two threads racing on first
-        /// access can each build one.
+        /// Lazily created on first use of Instance, under a lock so that only one is built.
         /// </summary>
         private static AuthServerProxy _instance = null;
+        private static readonly object _instanceLock = new object();
         private const string CLIENT_ID = "<client-id>";
         private const string CLIENT_SECRET = "<client-secret>";
         private const string AUTH_TOKEN_URI = "OAuth/Token";
@@ -50,11 +50,14 @@ namespace AuthServer.Proxy
         {
             get
             {
-                if (_instance == null)
+                lock (_instanceLock)
                 {
-                    _instance = new AuthServerProxy();
+                    if (_instance == null)
+                    {
+                        _instance = new AuthServerProxy();
+                    }
+                    return _instance;
                 }
-                return _instance;
             }
         }
 
