@@ -347,9 +347,9 @@ namespace AuthServer.Proxy
                 loginStat.LoginSuccessful = false;        
                 // Server errors keep their code; any other exception leaves ErrorCode at -1 with a
                 // generic description.
-                if (ex is System.Web.HttpException) {
-                    loginStat.ErrorCode = ((System.Web.HttpException)ex).GetHttpCode();
-                    loginStat.ErrorDescription = loginStat.ErrorCode + " " + ((System.Web.HttpException)ex).Message;
+                if (ex is HttpException httpException) {
+                    loginStat.ErrorCode = httpException.GetHttpCode();
+                    loginStat.ErrorDescription = loginStat.ErrorCode + " " + httpException.Message;
                 }
                 else {
                     LogManager.GetCachedLogger(LogCategoriesEnum.Authentication.DisplayName())
