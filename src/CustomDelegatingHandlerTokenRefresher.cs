@@ -37,8 +37,7 @@ namespace AuthServer.Proxy
 
                         // Runs on the thread pool and is awaited so the refresh cannot deadlock on a
                         // captured context.
-                        var task = Task.Run(async () => await AuthServerProxy.Instance.RefreshAccessToken());
-                        await task;
+                        await Task.Run(async () => await AuthServerProxy.Instance.RefreshAccessToken());
                     }
                     // The token is re-read after refreshing so the new value is used.
                     request.Headers.Authorization = new AuthenticationHeaderValue(AuthServerProxy.Instance.Token.TokenType, AuthServerProxy.Instance.Token._AccessToken);
@@ -67,8 +66,7 @@ namespace AuthServer.Proxy
 
                         // Resend the request once since the login resulted in a new token; a second 401 is thrown.
                         request.Properties[RESENT] = true;
-                        response = await SendAsync(request, cancellationToken);
-                        return response;
+                        return await SendAsync(request, cancellationToken);
                     }
                     throw new HttpException((int)response.StatusCode, responseBody);
                 }
